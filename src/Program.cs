@@ -124,9 +124,9 @@ namespace Microsoft.Bot.Framework.Emulator.ConsoleApp
 
         private static void Attachment(List<string> attachments, string input)
         {
-            // 12 is the length of "/attachment ", so this keeps the path. The match in Main runs
-            // on trimmed input, but this runs on raw input, so leading spaces shift the cut.
-            var filepath = input.Substring(12).Trim();
+            // 12 is the length of "/attachment ", so this keeps the path. It cuts the trimmed
+            // input, as Main matched it.
+            var filepath = input.Trim().Substring(12).Trim();
 
             if (File.Exists(filepath))
             {
