@@ -8,6 +8,7 @@ using System.Text.Json.Nodes;
 string Arg(int i, string value) => args.Length > i ? args[i] : value;
 var authorization = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes($"{Arg(1, "YourAppId")}:{Arg(2, "YourAppSecret")}"));
 var counts = new Dictionary<string, int>();
+var client = new HttpClient();
 var listener = new HttpListener();
 listener.Prefixes.Add($"http://localhost:{Arg(0, "3978")}/api/messages/");
 listener.Start();
@@ -35,7 +36,7 @@ while (true)
     try
     {
         var own = Reply($"That makes {counts[id]} message(s) from you in this conversation.").ToJsonString();
-        await new HttpClient().PostAsync(Arg(3, "http://localhost:9000") + "/bot/v1.0/messages", new StringContent(own, Encoding.UTF8, "application/json"));
+        await client.PostAsync(Arg(3, "http://localhost:9000") + "/bot/v1.0/messages", new StringContent(own, Encoding.UTF8, "application/json"));
     }
     catch (HttpRequestException e)
     {
