@@ -19,11 +19,11 @@ namespace Microsoft.Bot.Framework.Emulator.ConsoleApp
         {
             int port = 9000;
 
-            if (args.Length > 1)
+            if (args.Length > 0)
             {
-                // Only the second argument sets the port; args[0] is never read. A failed parse
-                // leaves port at 0, not 9000, because TryParse writes its out value either way.
-                int.TryParse(args[1], out port);
+                // The first argument sets the port. A failed parse leaves port at 0, not 9000,
+                // because TryParse writes its out value either way.
+                int.TryParse(args[0], out port);
             }
 
             // This redirects Bot Out stream to the Console
@@ -48,8 +48,8 @@ namespace Microsoft.Bot.Framework.Emulator.ConsoleApp
             while (true)
             {
                 Console.Write("\n\n> ");
-                var input = Console.ReadLine();
-                // ReadLine returns null at end of input, so Trim here throws once stdin closes.
+                // ReadLine returns null at end of input, which ends the program as /exit does.
+                var input = Console.ReadLine() ?? "/exit";
                 if (input.Trim() == "/exit" || input.Trim() == "/quit")
                 {
                     break;
@@ -89,21 +89,21 @@ namespace Microsoft.Bot.Framework.Emulator.ConsoleApp
         private static ConversationModel Settings(ConversationModel conversation)
         {
             Console.WriteLine($"Current Endpoint is: {conversation.Url}\nEnter to keep it, or type new url.");
-            string url = Console.ReadLine().Trim();
+            string url = Console.ReadLine()?.Trim();
             if (url == string.Empty)
             {
                 url = null;
             }
 
             Console.WriteLine($"Current AppId is: {conversation.AppId}\nEnter to keep it or type a new AppId");
-            var appId = Console.ReadLine().Trim();
+            var appId = Console.ReadLine()?.Trim();
             if (appId == string.Empty)
             {
                 appId = null;
             }
 
             Console.WriteLine($"Current AppSecret is: {conversation.AppSecret}\nEnter to keep it or type a new AppSecret");
-            var appSecret = Console.ReadLine().Trim();
+            var appSecret = Console.ReadLine()?.Trim();
             if (appSecret == string.Empty)
             {
                 appSecret = null;

@@ -24,7 +24,7 @@ public class ProgramTests
         var output = new StringWriter();
         Console.SetOut(output);
         Console.SetIn(new Typed(lines.GetEnumerator()));
-        typeof(ConnectorEmulator).Assembly.EntryPoint.Invoke(null, [new[] { "", new Uri(connector).Port.ToString() }]);
+        typeof(ConnectorEmulator).Assembly.EntryPoint.Invoke(null, [new[] { new Uri(connector).Port.ToString() }]);
         return output.ToString();
     }
 
@@ -60,7 +60,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public void HelpAtStartAndOnHelp_ConnectorOnSecondArgument_QuitEnds()
+    public void HelpAtStartAndOnHelp_ConnectorOnFirstArgument_QuitEnds()
     {
         IEnumerable<string> Lines()
         {
