@@ -140,13 +140,13 @@ namespace Microsoft.Bot.Framework.Emulator.ConsoleApp
 
         private static void Dump(ConversationModel conversation, string input)
         {
-            var temp = input.Split(' ');
+            var parts = input.Split(' ');
             int count = 1;
-            if (temp.Length == 2)
+            if (parts.Length == 2)
             {
                 // A non-numeric count sets count to 0 and prints nothing. A negative count takes
                 // the Max branch to skip everything.
-                int.TryParse(temp[1], out count);
+                int.TryParse(parts[1], out count);
             }
 
             // Get the last {count} number of messages.
